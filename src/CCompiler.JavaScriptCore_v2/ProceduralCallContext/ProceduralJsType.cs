@@ -1,0 +1,11 @@
+namespace JavaScriptCore;
+
+internal enum ProceduralJsType
+{
+    Number,
+    String,
+    Boolean,
+    NumberArray,
+    StringArray,
+    BooleanArray
+}

@@ -1,0 +1,10 @@
+namespace JavaScriptCore;
+
+internal enum JsTokenKind
+{
+    Identifier,
+    Number,
+    String,
+    Symbol,
+    End
+}

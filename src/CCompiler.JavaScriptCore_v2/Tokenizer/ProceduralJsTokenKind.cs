@@ -1,0 +1,10 @@
+namespace JavaScriptCore;
+
+internal enum ProceduralJsTokenKind
+{
+    Identifier,
+    Number,
+    String,
+    Symbol,
+    End
+}
