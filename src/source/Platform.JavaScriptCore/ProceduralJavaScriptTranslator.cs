@@ -1107,8 +1107,8 @@ internal sealed class ProceduralJavaScriptTranslator
         {
             return ProceduralJsType.String;
         }
-        if (tokens.Count == 4 && tokens[0].Kind == ProceduralJsTokenKind.Identifier &&
-            tokens[1].Text == "[" && tokens[3].Text == "]")
+        if (tokens.Count >= 4 && tokens[0].Kind == ProceduralJsTokenKind.Identifier &&
+            tokens[1].Text == "[" && FindMatching(tokens, 1, "[", "]") == tokens.Count - 1)
         {
             return ElementType(Lookup(tokens[0]).Type, tokens[0]);
         }
