@@ -40,7 +40,7 @@ public sealed class ProgramTests
         console.log(greeting, name, total < count);
         console.log(factorial(10), -6, 0.1 + 0.2);
         for (let i = 0; i < 3; i++) {
-          if (i === 1) {
+          if ((i % 2) === 1) {
             continue;
           }
           total += scores[i];
@@ -54,7 +54,9 @@ public sealed class ProgramTests
         scores[1] = total;
         words[2] = "z";
         flags[0] = false;
-        print(total, count, scores[1], words[2], flags[0], flags[1 + 1], words[0 + 1]);
+        scores[2] %= 2;
+        print(total, count, scores[1], words[2], flags[0], flags[1 + 1], words[0 + 1], scores[2]);
+        print(7 / 2, 1 / 3, 17 % 5 % 3, 10 % -(1 + 2), 5.5 % 2, -7 % 4);
         classify(1);
         classify(7);
         name = readline();
@@ -67,7 +69,8 @@ public sealed class ProgramTests
     private const string Expected = """
         Hello, "world"	! Ada true
         3628800 -6 0.30000000000000004
-        4.5 0 4.5 z false true b
+        4.5 0 4.5 z false true b 1
+        3.5 0.3333333333333333 2 1 1.5 -3
         one
         one or two
         other

@@ -128,6 +128,10 @@ internal sealed class ProceduralJavaScriptTranslator
     /// <summary>Writes minimal runtime declarations used by emitted code.</summary>
     private void EmitRuntimeDeclarations(StringBuilder result)
     {
+        if (_helpers.Contains("fmod"))
+        {
+            result.AppendLine("#include <math.h>");
+        }
         if (_helpers.Contains("rb_console_read_line"))
         {
             result.AppendLine("#include <stddef.h>");
@@ -905,7 +909,7 @@ internal sealed class ProceduralJavaScriptTranslator
             {
                 Fail("Compound assignment is supported only for numeric and boolean variables.", expression[assignment]);
             }
-            WriteLine(VariableName(target[0].Text) + " " + @operator + " " + RenderExpression(value) + ";");
+            WriteAssignment(VariableName(target[0].Text), @operator, RenderExpression(value));
             return true;
         }
 
@@ -931,7 +935,7 @@ internal sealed class ProceduralJavaScriptTranslator
                 }
             }
             string index = RenderExpression(target.Skip(2).Take(close - 2).ToArray());
-            WriteLine(VariableName(target[0].Text) + "[(int)(" + index + ")] " + expression[assignment].Text + " " + RenderExpression(value) + ";");
+            WriteAssignment(VariableName(target[0].Text) + "[(int)(" + index + ")]", expression[assignment].Text, RenderExpression(value));
             return true;
         }
 
@@ -997,6 +1001,8 @@ internal sealed class ProceduralJavaScriptTranslator
             }
         }
         StringBuilder result = new();
+        Stack<int> terms = new();
+        int term = 0;
         for (int index = 0; index < tokens.Count; index++)
         {
             ProceduralJsToken token = tokens[index];
@@ -1057,11 +1063,19 @@ internal sealed class ProceduralJavaScriptTranslator
                 {
                     Fail("Invalid numeric literal '" + text + "'.", token);
                 }
-                result.Append(text);
+                result.Append(text.All(char.IsDigit) ? text + ".0" : text);
             }
             else if (text is "===" or "!==")
             {
                 result.Append(text == "===" ? "==" : "!=");
+            }
+            else if (text == "%")
+            {
+                int operandEnd = UnaryOperandEnd(tokens, index + 1);
+                RequireHelper("fmod");
+                result.Insert(term, "fmod(").Append(", ")
+                    .Append(RenderExpression(tokens.Skip(index + 1).Take(operandEnd - index).ToArray())).Append(')');
+                index = operandEnd;
             }
             else if (text is "+" or "-" or "*" or "/" or "%" or "<" or ">" or "!" or "(" or ")" or "," or "==" or "!=" or
                 "=" or "<=" or ">=" or "&&" or "||" or "+=" or "-=" or "*=" or "/=" or "%=" or "[" or "]" or "++" or "--")
@@ -1072,8 +1086,57 @@ internal sealed class ProceduralJavaScriptTranslator
             {
                 Fail("Unsupported expression token '" + text + "'.", token);
             }
+
+            if (text is "(" or "[")
+            {
+                terms.Push(term);
+                term = result.Length;
+            }
+            else if (text is ")" or "]")
+            {
+                terms.TryPop(out term);
+            }
+            else if (token.Kind == ProceduralJsTokenKind.Symbol && text is not ("*" or "/" or "%" or "!" or "++" or "--") &&
+                !(text is "+" or "-" && (index == 0 || tokens[index - 1].Kind == ProceduralJsTokenKind.Symbol &&
+                    tokens[index - 1].Text is not (")" or "]" or "++" or "--"))))
+            {
+                term = result.Length;
+            }
         }
         return result.ToString();
+    }
+
+    /// <summary>Returns the index of the last token of the unary operand that starts at the given index.</summary>
+    private int UnaryOperandEnd(IReadOnlyList<ProceduralJsToken> tokens, int start)
+    {
+        int index = start;
+        while (index < tokens.Count && tokens[index].Text is "-" or "+" or "!" or "++" or "--")
+        {
+            index++;
+        }
+        if (index < tokens.Count && tokens[index].Text == "(")
+        {
+            return FindMatching(tokens, index, "(", ")");
+        }
+        if (index + 1 < tokens.Count && tokens[index + 1].Text is "(" or "[")
+        {
+            return FindMatching(tokens, index + 1, tokens[index + 1].Text, tokens[index + 1].Text == "(" ? ")" : "]");
+        }
+        return Math.Min(index, tokens.Count - 1);
+    }
+
+    /// <summary>Writes an assignment; %= becomes fmod, since C's % takes no double operand.</summary>
+    private void WriteAssignment(string target, string @operator, string value)
+    {
+        if (@operator == "%=")
+        {
+            RequireHelper("fmod");
+            WriteLine(target + " = fmod(" + target + ", " + value + ");");
+        }
+        else
+        {
+            WriteLine(target + " " + @operator + " " + value + ";");
+        }
     }
 
     /// <summary>Infers the JavaScript type of a validated expression.</summary>
