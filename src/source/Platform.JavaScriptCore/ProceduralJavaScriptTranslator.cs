@@ -1077,7 +1077,7 @@ internal sealed class ProceduralJavaScriptTranslator
                     .Append(RenderExpression(tokens.Skip(index + 1).Take(operandEnd - index).ToArray())).Append(')');
                 index = operandEnd;
             }
-            else if (text is "+" or "-" or "*" or "/" or "%" or "<" or ">" or "!" or "(" or ")" or "," or "==" or "!=" or
+            else if (text is "+" or "-" or "*" or "/" or "<" or ">" or "!" or "(" or ")" or "," or "==" or "!=" or
                 "=" or "<=" or ">=" or "&&" or "||" or "+=" or "-=" or "*=" or "/=" or "%=" or "[" or "]" or "++" or "--")
             {
                 result.Append(text);
