@@ -32,6 +32,7 @@ public sealed class ProgramTests
 
         const greeting = 'Hello, "world"\t!';
         let name = readline();
+        const first = name;
         let total = 0;
         var count = 3;
         let flags = [true, false, true];
@@ -61,11 +62,19 @@ public sealed class ProgramTests
         classify(7);
         name = readline();
         print("second:", name);
+        let lines = ["", ""];
+        let last = "";
+        for (let i = 0; i < 2; i++) {
+          let line = readline();
+          lines[i] = line;
+          last = line;
+        }
+        print(first, lines[0], lines[1], last, lines[1] === first);
         name = readline();
         print("after end:", name);
         """;
 
-    /// <summary>What node prints for the sample with the input "Ada\nBob\n".</summary>
+    /// <summary>What node prints for the sample with the input "Ada\nBob\nCy\nAda\n".</summary>
     private const string Expected = """
         Hello, "world"	! Ada true
         3628800 -6 0.30000000000000004
@@ -75,6 +84,7 @@ public sealed class ProgramTests
         one or two
         other
         second: Bob
+        Ada Cy Ada Ada true
         after end: 
 
         """;
@@ -90,7 +100,7 @@ public sealed class ProgramTests
 
         (exitCode, _, errors) = Run("cc", ["sample.c", "-o", "sample", "-lm"], directory, string.Empty);
         Assert.True(exitCode == 0, errors);
-        (exitCode, string output, _) = Run(Path.Combine(directory, "sample"), [], directory, "Ada\nBob\n");
+        (exitCode, string output, _) = Run(Path.Combine(directory, "sample"), [], directory, "Ada\nBob\nCy\nAda\n");
 
         Assert.Equal(0, exitCode);
         Assert.Equal(Expected.ReplaceLineEndings("\n"), output);
@@ -107,6 +117,18 @@ public sealed class ProgramTests
         Assert.Equal(1, exitCode);
         Assert.Equal(string.Empty, output);
         Assert.Equal("bad.js:3:3: Error: Cannot assign to const variable 'limit'.\n", errors);
+    }
+
+    [Fact]
+    public void OlderTranslatorDeclaresGlobalsThatFunctionsUse()
+    {
+        string directory = Directory.CreateTempSubdirectory().FullName;
+        string c = new JavaScriptTranslator("let total = 1;\nfunction add(value) {\n  total = total + value;\n  return total;\n}\nconsole.log(add(2));\n").Translate();
+        File.WriteAllText(Path.Combine(directory, "old.c"), c);
+
+        (int exitCode, _, string errors) = Run("cc", ["-c", "old.c"], directory, string.Empty);
+
+        Assert.True(exitCode == 0, errors);
     }
 
     [Theory]

@@ -8,6 +8,7 @@ internal sealed class JavaScriptTranslator(string source)
     private readonly string _source = source;
     private readonly IReadOnlyList<JsToken> _tokens = Lex(source);
     private readonly List<JsFunction> _functions = [];
+    private readonly List<string> _globals = [];
     private readonly StringBuilder _output = new();
     private int _position, _indent;
     private bool _inFunction;
@@ -23,6 +24,7 @@ internal sealed class JavaScriptTranslator(string source)
         c.AppendLine();
         foreach (var function in _functions) c.Append("double ").Append(function.Name).Append('(').Append(ParameterList(function.Parameters)).AppendLine(");");
         if (_functions.Count > 0) c.AppendLine();
+        var globalsAt = c.Length; // globals are file-scope so that functions see them; main assigns them in order.
         var globalEnd = _position;
         foreach (var function in _functions)
         {
@@ -32,9 +34,10 @@ internal sealed class JavaScriptTranslator(string source)
             c.Append(_output);
             c.AppendLine("    return 0.0;"); c.AppendLine("}"); c.AppendLine();
         }
-        _position = 0; _output.Clear(); _indent = 1; // implicitly rendered global statements are main statements.
+        _position = 0; _output.Clear(); _globals.Clear(); _indent = 1; // implicitly rendered global statements are main statements.
         _inFunction = false; ParseStatements(null);
         c.AppendLine("int main(void)"); c.AppendLine("{"); c.Append(_output); c.AppendLine("    return 0;"); c.AppendLine("}");
+        c.Insert(globalsAt, string.Concat(_globals.Select(name => $"double {name};\n")) + (_globals.Count > 0 ? "\n" : ""));
         _position = globalEnd;
         return c.ToString();
     }
@@ -109,12 +112,14 @@ internal sealed class JavaScriptTranslator(string source)
     private void ParseDeclaration()
     {
         Advance(); var name = ExpectIdentifier("Expected a variable name.");
+        var global = !_inFunction && _indent == 1; if (global) _globals.Add(name.Text);
+        var declaration = global ? name.Text : $"double {name.Text}";
         if (Is("="))
         {
             Advance(); var expression = ReadExpression(";");
-            WriteLine($"double {name.Text} = {expression};");
+            WriteLine($"{declaration} = {expression};");
         }
-        else WriteLine($"double {name.Text} = 0.0;");
+        else WriteLine($"{declaration} = 0.0;");
         OptionalSemicolon();
     }
 

@@ -136,6 +136,14 @@ internal sealed class ProceduralJavaScriptTranslator
         {
             result.AppendLine("#include <stddef.h>");
         }
+        if (_helpers.Contains("snprintf"))
+        {
+            result.AppendLine("#include <stdio.h>");
+        }
+        if (_helpers.Contains("strcmp"))
+        {
+            result.AppendLine("#include <string.h>");
+        }
 
         if (result.Length > 0)
         {
@@ -405,10 +413,18 @@ internal sealed class ProceduralJavaScriptTranslator
                 _ => ProceduralJsType.BooleanArray
             };
             Declare(name.Text, new ProceduralJsVariable(arrayType, isConst), name);
-            string cType = elementType == ProceduralJsType.String ? "const char *" + (isConst ? " const" : "") : (isConst ? "const " : "") + CType(elementType);
+            string cType = elementType == ProceduralJsType.String ? "char" : (isConst ? "const " : "") + CType(elementType);
             string cName = VariableName(name.Text);
-            WriteLine(cType + " " + cName + "[" + elements.Count.ToString(System.Globalization.CultureInfo.InvariantCulture) + "] = { " +
-                string.Join(", ", elements.Select(RenderExpression)) + " };");
+            string capacity = elementType == ProceduralJsType.String ? "[" + ReadLineCapacity.ToString(System.Globalization.CultureInfo.InvariantCulture) + "]" : "";
+            WriteLine(cType + " " + cName + "[" + elements.Count.ToString(System.Globalization.CultureInfo.InvariantCulture) + "]" + capacity + " = { " +
+                string.Join(", ", elements.Select(element => IsStringCopy(elementType, element) ? "\"\"" : RenderExpression(element))) + " };");
+            for (int index = 0; index < elements.Count; index++)
+            {
+                if (IsStringCopy(elementType, elements[index]))
+                {
+                    WriteStringCopy(cName + "[" + index.ToString(System.Globalization.CultureInfo.InvariantCulture) + "]", RenderExpression(elements[index]));
+                }
+            }
             WriteLine("(void)" + cName + ";");
             return;
         }
@@ -429,7 +445,8 @@ internal sealed class ProceduralJavaScriptTranslator
         if (type == ProceduralJsType.String)
         {
             bool readline = IsReadline(initializer);
-            if (!isConst)
+            bool copy = !readline && initializer != null && IsStringCopy(type, initializer);
+            if (!isConst || copy)
             {
                 WriteLine("char " + variable + "_buffer[" + ReadLineCapacity.ToString(System.Globalization.CultureInfo.InvariantCulture) + "]; ");
                 if (!readline)
@@ -452,7 +469,11 @@ internal sealed class ProceduralJavaScriptTranslator
             else
             {
                 string value = initializer == null ? "\"\"" : RenderExpression(initializer);
-                WriteLine("const char *" + (isConst ? " const " : " ") + variable + " = " + value + ";");
+                if (copy)
+                {
+                    WriteStringCopy(variable + "_buffer", value);
+                }
+                WriteLine("const char *" + (isConst ? " const " : " ") + variable + " = " + (copy ? variable + "_buffer" : value) + ";");
             }
             WriteLine("(void)" + variable + ";");
             return;
@@ -909,6 +930,13 @@ internal sealed class ProceduralJavaScriptTranslator
             {
                 Fail("Compound assignment is supported only for numeric and boolean variables.", expression[assignment]);
             }
+            if (IsStringCopy(variable.Type, value))
+            {
+                string cName = VariableName(target[0].Text);
+                WriteStringCopy(cName + "_buffer", RenderExpression(value));
+                WriteLine(cName + " = " + cName + "_buffer;");
+                return true;
+            }
             WriteAssignment(VariableName(target[0].Text), @operator, RenderExpression(value));
             return true;
         }
@@ -935,6 +963,11 @@ internal sealed class ProceduralJavaScriptTranslator
                 }
             }
             string index = RenderExpression(target.Skip(2).Take(close - 2).ToArray());
+            if (elementType == ProceduralJsType.String && expression[assignment].Text == "=")
+            {
+                WriteStringCopy(VariableName(target[0].Text) + "[(int)(" + index + ")]", RenderExpression(value));
+                return true;
+            }
             WriteAssignment(VariableName(target[0].Text) + "[(int)(" + index + ")]", expression[assignment].Text, RenderExpression(value));
             return true;
         }
@@ -1003,10 +1036,15 @@ internal sealed class ProceduralJavaScriptTranslator
         StringBuilder result = new();
         Stack<int> terms = new();
         int term = 0;
+        int operand = 0;
         for (int index = 0; index < tokens.Count; index++)
         {
             ProceduralJsToken token = tokens[index];
             string text = token.Text;
+            if (token.Kind is ProceduralJsTokenKind.String or ProceduralJsTokenKind.Identifier)
+            {
+                operand = result.Length;
+            }
             if (token.Kind == ProceduralJsTokenKind.String)
             {
                 result.Append(ToCString(token));
@@ -1064,6 +1102,16 @@ internal sealed class ProceduralJavaScriptTranslator
                     Fail("Invalid numeric literal '" + text + "'.", token);
                 }
                 result.Append(text.All(char.IsDigit) ? text + ".0" : text);
+            }
+            else if (text is "==" or "!=" or "===" or "!==" or "<" or ">" or "<=" or ">=" && index + 1 < tokens.Count &&
+                InferType(tokens.Skip(index + 1).Take(UnaryOperandEnd(tokens, index + 1) - index).ToArray()) == ProceduralJsType.String)
+            {
+                int operandEnd = UnaryOperandEnd(tokens, index + 1);
+                RequireHelper("strcmp");
+                result.Insert(operand, "strcmp(").Append(", ")
+                    .Append(RenderExpression(tokens.Skip(index + 1).Take(operandEnd - index).ToArray())).Append(") ")
+                    .Append(text[..Math.Min(text.Length, 2)]).Append(" 0");
+                index = operandEnd;
             }
             else if (text is "===" or "!==")
             {
@@ -1137,6 +1185,17 @@ internal sealed class ProceduralJavaScriptTranslator
         {
             WriteLine(target + " " + @operator + " " + value + ";");
         }
+    }
+
+    /// <summary>Tells whether a string value must be copied into its target's own storage: any value but a literal.</summary>
+    private static bool IsStringCopy(ProceduralJsType type, IReadOnlyList<ProceduralJsToken> value) =>
+        type == ProceduralJsType.String && value[0].Kind != ProceduralJsTokenKind.String;
+
+    /// <summary>Copies a string's text into a character buffer, cut to the buffer's size, so it outlives its source.</summary>
+    private void WriteStringCopy(string buffer, string value)
+    {
+        RequireHelper("snprintf");
+        WriteLine("snprintf(" + buffer + ", sizeof " + buffer + ", \"%s\", " + value + ");");
     }
 
     /// <summary>Infers the JavaScript type of a validated expression.</summary>
