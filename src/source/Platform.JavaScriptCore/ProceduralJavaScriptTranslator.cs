@@ -962,13 +962,13 @@ internal sealed class ProceduralJavaScriptTranslator
                     Fail("Array assignment value type does not match its element type.", value[0]);
                 }
             }
-            string index = RenderExpression(target.Skip(2).Take(close - 2).ToArray());
+            string element = VariableName(target[0].Text) + "[(int)(" + RenderExpression(target.Skip(2).Take(close - 2).ToArray()) + ")]";
             if (elementType == ProceduralJsType.String && expression[assignment].Text == "=")
             {
-                WriteStringCopy(VariableName(target[0].Text) + "[(int)(" + index + ")]", RenderExpression(value));
+                WriteStringCopy(element, RenderExpression(value));
                 return true;
             }
-            WriteAssignment(VariableName(target[0].Text) + "[(int)(" + index + ")]", expression[assignment].Text, RenderExpression(value));
+            WriteAssignment(element, expression[assignment].Text, RenderExpression(value));
             return true;
         }
 
