@@ -611,7 +611,6 @@ internal sealed class ProceduralJavaScriptTranslator
                     Fail("Expected a case value.", Current);
                 }
                 InferType(label);
-                isDefault = false;
             }
             else if (Is("default"))
             {
@@ -621,7 +620,6 @@ internal sealed class ProceduralJavaScriptTranslator
                     Fail("A switch may contain only one default clause.", defaultToken);
                 }
                 hasDefault = true;
-                label = null;
                 isDefault = true;
             }
             else
@@ -832,7 +830,6 @@ internal sealed class ProceduralJavaScriptTranslator
             Fail("readline() is supported as a string declaration or assignment initializer.",
                 tokens.First(token => token.Text == "readline"));
         }
-        RenderExpression(tokens);
         WriteLine(RenderExpression(tokens) + ";");
     }
 
@@ -1299,7 +1296,7 @@ internal sealed class ProceduralJavaScriptTranslator
         ProceduralJsType.Number => "double",
         ProceduralJsType.String => "const char *",
         ProceduralJsType.Boolean => "int",
-        _ => throw new System.InvalidOperationException("Array element type expected.")
+        _ => throw new InvalidOperationException("Array element type expected.")
     };
 
     /// <summary>Returns a deterministic valid C name for a variable identifier.</summary>
@@ -1691,7 +1688,7 @@ internal sealed class ProceduralJavaScriptTranslator
                 string candidateExtended = source.Substring(index, 3);
                 if (candidateExtended is "===" or "!==")
                 {
-                    symbol = source.Substring(index, 3);
+                    symbol = candidateExtended;
                 }
             }
             if (symbol.Length == 1 && index + 1 < source.Length)
@@ -1699,7 +1696,7 @@ internal sealed class ProceduralJavaScriptTranslator
                 string candidate = source.Substring(index, 2);
                 if (candidate is "=>" or "==" or "!=" or "<=" or ">=" or "&&" or "||" or "+=" or "++" or "-=" or "--" or "*=" or "/=" or "%=")
                 {
-                    symbol = source.Substring(index, 2);
+                    symbol = candidate;
                 }
             }
             tokens.Add(new ProceduralJsToken(symbol, ProceduralJsTokenKind.Symbol, tokenLine, tokenColumn));
