@@ -221,20 +221,20 @@ internal sealed class JavaScriptTranslator(string source)
                 if (!closed) throw new LanguageSyntaxException(new("Unterminated comment.", startLine, startColumn, "Error"));
                 continue;
             }
-            var start = position; var startToken = line; var startColumnToken = column;
-            if (char.IsLetter(c) || c is '$' or '_') { position++; column++; while (position < source.Length && (char.IsLetterOrDigit(source[position]) || source[position] is '$' or '_')) { position++; column++; } tokens.Add(new(source[start..position], JsTokenKind.Identifier, startToken, startColumnToken)); continue; }
-            if (char.IsDigit(c)) { position++; column++; while (position < source.Length && (char.IsLetterOrDigit(source[position]) || source[position] is '.' || source[position] is '+' or '-' && source[position - 1] is 'e' or 'E')) { position++; column++; } tokens.Add(new(source[start..position], JsTokenKind.Number, startToken, startColumnToken)); continue; }
+            var start = position; var tokenLine = line; var tokenColumn = column;
+            if (char.IsLetter(c) || c is '$' or '_') { position++; column++; while (position < source.Length && (char.IsLetterOrDigit(source[position]) || source[position] is '$' or '_')) { position++; column++; } tokens.Add(new(source[start..position], JsTokenKind.Identifier, tokenLine, tokenColumn)); continue; }
+            if (char.IsDigit(c)) { position++; column++; while (position < source.Length && (char.IsLetterOrDigit(source[position]) || source[position] is '.' || source[position] is '+' or '-' && source[position - 1] is 'e' or 'E')) { position++; column++; } tokens.Add(new(source[start..position], JsTokenKind.Number, tokenLine, tokenColumn)); continue; }
             if (c is '"' or '\'')
             {
                 var quote = c; position++; column++; var closed = false;
                 while (position < source.Length) { var d = source[position++]; column++; if (d == '\\' && position < source.Length) { position++; column++; continue; } if (d == quote) { closed = true; break; } if (d == '\n') { line++; column = 1; } }
-                if (!closed) throw new LanguageSyntaxException(new("Unterminated string.", startToken, startColumnToken, "Error"));
-                tokens.Add(new(source[start..position], JsTokenKind.String, startToken, startColumnToken)); continue;
+                if (!closed) throw new LanguageSyntaxException(new("Unterminated string.", tokenLine, tokenColumn, "Error"));
+                tokens.Add(new(source[start..position], JsTokenKind.String, tokenLine, tokenColumn)); continue;
             }
             string symbol = new(c, 1);
             if (position + 2 < source.Length && source[position..(position + 3)] is "===" or "!==") symbol = source[position..(position + 3)];
             else if (position + 1 < source.Length && source[position..(position + 2)] is "=>" or "==" or "!=" or "<=" or ">=" or "&&" or "||" or "+=" or "++" or "-=" or "--") symbol = source[position..(position + 2)];
-            tokens.Add(new(symbol, JsTokenKind.Symbol, startToken, startColumnToken)); position += symbol.Length; column += symbol.Length;
+            tokens.Add(new(symbol, JsTokenKind.Symbol, tokenLine, tokenColumn)); position += symbol.Length; column += symbol.Length;
         }
         tokens.Add(new("<end>", JsTokenKind.End, line, column)); return tokens;
     }
