@@ -1101,14 +1101,14 @@ internal sealed class ProceduralJavaScriptTranslator
                 result.Append(text.All(char.IsDigit) ? text + ".0" : text);
             }
             else if (text is "==" or "!=" or "===" or "!==" or "<" or ">" or "<=" or ">=" && index + 1 < tokens.Count &&
-                InferType(tokens.Skip(index + 1).Take(UnaryOperandEnd(tokens, index + 1) - index).ToArray()) == ProceduralJsType.String)
+                UnaryOperandEnd(tokens, index + 1) is int rightEnd &&
+                tokens.Skip(index + 1).Take(rightEnd - index).ToArray() is ProceduralJsToken[] right && InferType(right) == ProceduralJsType.String)
             {
-                int operandEnd = UnaryOperandEnd(tokens, index + 1);
                 RequireHelper("strcmp");
                 result.Insert(operand, "strcmp(").Append(", ")
-                    .Append(RenderExpression(tokens.Skip(index + 1).Take(operandEnd - index).ToArray())).Append(") ")
+                    .Append(RenderExpression(right)).Append(") ")
                     .Append(text[..Math.Min(text.Length, 2)]).Append(" 0");
-                index = operandEnd;
+                index = rightEnd;
             }
             else if (text is "===" or "!==")
             {
