@@ -500,13 +500,13 @@ internal sealed class ProceduralJavaScriptTranslator
         IReadOnlyList<ProceduralJsToken> condition = ReadUntilTopLevel(")");
         Expect(")");
         WriteLine("if (" + RenderExpression(condition) + ")");
-        bool bothBranches = ParseControlledStatement();
+        bool thenReturns = ParseControlledStatement();
         if (Is("else"))
         {
             Advance();
             WriteLine("else");
             bool elseReturns = Is("if") ? ParseIf() : ParseControlledStatement();
-            return bothBranches && elseReturns;
+            return thenReturns && elseReturns;
         }
         return false;
     }
