@@ -1033,15 +1033,10 @@ internal sealed class ProceduralJavaScriptTranslator
         StringBuilder result = new();
         Stack<int> terms = new();
         int term = 0;
-        int operand = 0;
         for (int index = 0; index < tokens.Count; index++)
         {
             ProceduralJsToken token = tokens[index];
             string text = token.Text;
-            if (token.Kind is ProceduralJsTokenKind.String or ProceduralJsTokenKind.Identifier)
-            {
-                operand = result.Length;
-            }
             if (token.Kind == ProceduralJsTokenKind.String)
             {
                 result.Append(ToCString(token));
@@ -1105,7 +1100,7 @@ internal sealed class ProceduralJavaScriptTranslator
                 tokens.Skip(index + 1).Take(rightEnd - index).ToArray() is ProceduralJsToken[] right && InferType(right) == ProceduralJsType.String)
             {
                 RequireHelper("strcmp");
-                result.Insert(operand, "strcmp(").Append(", ")
+                result.Insert(term, "strcmp(").Append(", ")
                     .Append(RenderExpression(right)).Append(") ")
                     .Append(text[..Math.Min(text.Length, 2)]).Append(" 0");
                 index = rightEnd;

@@ -69,7 +69,7 @@ public sealed class ProgramTests
           lines[i] = line;
           last = line;
         }
-        print(first, lines[0], lines[1], last, lines[1] === first);
+        print(first, lines[0], lines[1], last, lines[1] === first, (last) !== first);
         name = readline();
         print("after end:", name);
         """;
@@ -84,7 +84,7 @@ public sealed class ProgramTests
         one or two
         other
         second: Bob
-        Ada Cy Ada Ada true
+        Ada Cy Ada Ada true false
         after end: 
 
         """;
